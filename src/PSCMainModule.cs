@@ -28,6 +28,8 @@ namespace PSConcat {
 		public string filePwd = "YOUR_FILE_PASSWORD";
 
 		public long fileChunkSize = 5242880;
+
+		public string[] callbackHosts = new string[] { "localhost" };
 	}
 
 	public class PSCMainModule : NancyModule {
@@ -41,7 +43,7 @@ namespace PSConcat {
 				string task_id = Request.Query["task_id"];
 				string callback = Request.Query["callback"];
 				Console.Out.WriteLine("/concat task_id={0}, callback={1}", task_id, callback);
-				if(string.IsNullOrEmpty(task_id)) {
+				if(string.IsNullOrEmpty(task_id) || !IsAllowedCallback(callback)) {
 					resCode = "E_INVALID_PARAMS";
 				} else {
 					PSConcat psc = PSConcat.getInstance();
@@ -67,6 +69,14 @@ namespace PSConcat {
 
 				return res.ToString();
 			};
+		}
+
+		// a callback may go only to a host that callbackHosts names
+		private static bool IsAllowedCallback(string callback) {
+			Uri uri;
+			return string.IsNullOrEmpty(callback) || (Uri.TryCreate(callback, UriKind.Absolute, out uri)
+				&& (uri.Scheme == Uri.UriSchemeHttp || uri.Scheme == Uri.UriSchemeHttps)
+				&& Array.IndexOf(PSConcat.getInstance().config.callbackHosts, uri.Host) >= 0);
 		}
 	}
 }

@@ -3,6 +3,7 @@ using System.IO;
 
 using System.Collections.Generic;
 using System.Collections.Concurrent;
+using System.Text;
 using System.Text.RegularExpressions;
 
 using System.Threading;
@@ -248,14 +249,16 @@ namespace PSConcat {
 			string firstPagePath = filePaths[0];
 
 			int curPageNo = 0;
+			Encoding latin1 = Encoding.GetEncoding("iso-8859-1");//keeps every byte as it is
 
-			using (StreamWriter sw = new StreamWriter(originalOutputPath)) {
-				using (StreamReader sr = new StreamReader(firstPagePath)) {
+			using (StreamWriter sw = new StreamWriter(originalOutputPath, false, latin1)) {
+				using (StreamReader sr = new StreamReader(firstPagePath, latin1, false)) {
 
 					int pageNo = 0;
 					bool isProlog = true;
 					bool isPreProcessing = true;
 					bool isTrailer = false;
+					bool isPagesDeferred = false;
 
 					string line;
 					while((line = sr.ReadLine()) != null) {
@@ -280,6 +283,10 @@ namespace PSConcat {
 							++curPageNo;
 							sw.WriteLine(string.Format("%%Page: ({0}) {1}\n",pageNo,curPageNo));
 						}
+						else if(isProlog && pagesRegEx.IsMatch(line) && !line.Contains("(atend)")) {
+							isPagesDeferred = true;//the total is known only at the trailer
+							sw.WriteLine("%%Pages: (atend)");
+						}
 						else {
 							sw.WriteLine(line);
 						}
@@ -288,7 +295,7 @@ namespace PSConcat {
 					foreach (string path in filePaths) {
 						if (path.Equals(firstPagePath)) continue;
 
-						using (StreamReader sr1 = new StreamReader(path)) {
+						using (StreamReader sr1 = new StreamReader(path, latin1, false)) {
 
 							string line1;
 							bool isProlog1 = true;
@@ -331,6 +338,8 @@ namespace PSConcat {
 					}
 
 					sw.WriteLine(line);
+					if(isPagesDeferred)
+						sw.WriteLine(string.Format("%%Pages: {0}", curPageNo));
 
 					//update page count
 					while((line = sr.ReadLine()) != null) {
@@ -361,7 +370,8 @@ namespace PSConcat {
 					Config config = JsonConvert.DeserializeObject<Config>(json);
 					this.config = config;
 				}
-			} catch(Exception) {
+			} catch(Exception e) {
+				Console.WriteLine("Config : PSCConfig.json not read, defaults used: " + e.Message);
 				this.config = new Config();
 			}
 		}
@@ -385,7 +395,11 @@ namespace PSConcat {
 
 			client.ExecuteAsync(req, response => {
 				string resStr = response.Content;
-				JObject.Parse(resStr);
+				try {
+					JObject.Parse(resStr);
+				} catch(JsonReaderException) {
+					//no answer, or one that is no JSON, must not end the process from this pool thread
+				}
 			});
 		}
 

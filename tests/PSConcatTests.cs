@@ -31,6 +31,7 @@ namespace PSConcat.Tests {
 		private const string serverUri = "http://localhost:5456";
 		private const string hostUri = "http://localhost:5457";
 		private static readonly string work = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "psconcat-" + Guid.NewGuid())).FullName;
+		private static readonly Encoding latin1 = Encoding.GetEncoding("iso-8859-1");
 		private readonly PSConcat psc = PSConcat.getInstance();
 
 		public PSConcatTests() {
@@ -88,10 +89,10 @@ namespace PSConcat.Tests {
 			Sql("INSERT INTO TMS_PS_CONCATTASK (TASK_ID, JOB_NO, SPOOL_NO, FILE_COUNT, OUTPUT_PATH) VALUES (@p0, @p1, @p2, 3, @p3)", "T-concat", "J-concat", "S1", outputPath);
 			for (int i = 0; i < 3; i++) {
 				string path = Path.Combine(work, i + ".ps");
-				File.WriteAllText(path, "%!PS-Adobe-3.0\n%%Pages: (atend)\n%%EndComments\n/p" + i + " { } def\n%%Page: 1 1\n(page " + i + ") show showpage\n%%Trailer\n%%Pages: 1\n%%EOF\n");
+				File.WriteAllText(path, "%!PS-Adobe-3.0\n%%Pages: (atend)\n%%EndComments\n/p" + i + " { } def\n%%Page: 1 1\n(page\u00e9 " + i + ") show showpage\n%%Trailer\n%%Pages: 1\n%%EOF\n", latin1);
 				Sql("INSERT INTO TMS_PS_CONCATTASK_DTL (TASK_ID, FILE_NO, FILE_PATH) VALUES (@p0, @p1, @p2)", "T-concat", i, path);
 			}
-			string expected = "%!PS-Adobe-3.0\n%%Pages: (atend)\n%%EndComments\n/p0 { } def\n%%Page: (1) 1\n\n(page 0) show showpage\n%%Page: 2 2\n\n(page 1) show showpage\n%%Page: 3 3\n\n(page 2) show showpage\n%%Trailer\n%%Pages: 3\n%%EOF\n";
+			string expected = "%!PS-Adobe-3.0\n%%Pages: (atend)\n%%EndComments\n/p0 { } def\n%%Page: (1) 1\n\n(page\u00e9 0) show showpage\n%%Page: 2 2\n\n(page\u00e9 1) show showpage\n%%Page: 3 3\n\n(page\u00e9 2) show showpage\n%%Trailer\n%%Pages: 3\n%%EOF\n";
 			psc.config.fileChunkSize = expected.Length / 3 + 1;
 			int calls = CallbackModule.calls;
 
@@ -99,7 +100,7 @@ namespace PSConcat.Tests {
 
 			Assert.Equal(JTokenType.Null, res["err"].Type);
 			Assert.Equal(3, (int)res["count"]);
-			Assert.Equal(expected, File.ReadAllText(outputPath));
+			Assert.Equal(expected, File.ReadAllText(outputPath, latin1));
 			Assert.Equal("C", psc.LoadConcatTask("T-concat").status);
 			Assert.Equal(calls + 1, CallbackModule.calls);
 			JObject[] rows = File.ReadAllLines(Path.Combine("cassandra-data", "epost", "ps_file.jsonl")).Select(JObject.Parse).Where(r => (string)r["job_no"] == "J-concat" && (string)r["spool_no"] == "S1").ToArray();
@@ -115,6 +116,8 @@ namespace PSConcat.Tests {
 			res = Get("/concat?task_id=no-such-task");
 			Assert.Equal("E_TASK", (string)res["err"]);
 			Assert.Equal(0, (int)res["count"]);
+			res = Get("/concat?task_id=no-such-task&callback=" + Uri.EscapeDataString("http://fileserver.example/done"));
+			Assert.Equal("E_INVALID_PARAMS", (string)res["err"]);
 		}
 
 		[Fact]
@@ -135,6 +138,7 @@ namespace PSConcat.Tests {
 			string url = hostUri + "/test/json";
 			Assert.Equal(1, (int)psc.CallApi(url)["a"]);
 			int calls = CallbackModule.calls;
+			psc.CallApiAsync("http://localhost:1/");
 			psc.CallApiAsync(url);
 			for (int i = 0; i < 100 && CallbackModule.calls == calls; i++) Thread.Sleep(100);
 			Assert.Equal(calls + 1, CallbackModule.calls);
