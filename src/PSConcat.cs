@@ -28,10 +28,10 @@ using SPCommon;
 namespace PSConcat {
     class Program {
         static void Main(string[] args) {
-			PSConcat x = PSConcat.getInstance();
-			x.Init();
-			x.Run();
-			x.Cleanup();
+			PSConcat psc = PSConcat.getInstance();
+			psc.Init();
+			psc.Run();
+			psc.Cleanup();
         }
     }
 
@@ -221,7 +221,7 @@ namespace PSConcat {
 			Regex beginFontRegEx	= new Regex("^%%BeginFont");
 			Regex endFontRegEx		= new Regex("^%%EndFont");
 			Regex beginResourceRegEx = new Regex("^%%BeginResource");
-			Regex endRResourceRegEx	= new Regex("^%%EndResource");
+			Regex endResourceRegEx	= new Regex("^%%EndResource");
 			Regex beginProcSetRegEx = new Regex("^%%BeginProcSet");
 			Regex endProcSetRegEx   = new Regex("^%%EndProcSet");
 			Regex beginDocRegEx		= new Regex("^%%BeginDocument");
