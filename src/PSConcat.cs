@@ -245,13 +245,12 @@ namespace PSConcat {
 			string outputPathTmp = outputPathTmp1;
 			string outputPathTmp2 = Path.Combine(fileDir, Path.GetFileName(outputPathTmp1));
 			string outputPath = task.outputPath;
-			string originalOutputPath = task.outputPath;
 			string firstPagePath = filePaths[0];
 
 			int curPageNo = 0;
 			Encoding latin1 = Encoding.GetEncoding("iso-8859-1");//keeps every byte as it is
 
-			using (StreamWriter sw = new StreamWriter(originalOutputPath, false, latin1)) {
+			using (StreamWriter sw = new StreamWriter(outputPath, false, latin1)) {
 				using (StreamReader sr = new StreamReader(firstPagePath, latin1, false)) {
 
 					int pageNo = 0;
@@ -367,8 +366,7 @@ namespace PSConcat {
 			try {
 				using(StreamReader r = new StreamReader("PSCConfig.json")) {
 					string json = r.ReadToEnd();
-					Config config = JsonConvert.DeserializeObject<Config>(json);
-					this.config = config;
+					this.config = JsonConvert.DeserializeObject<Config>(json);
 				}
 			} catch(Exception e) {
 				Console.WriteLine("Config : PSCConfig.json not read, defaults used: " + e.Message);
